@@ -58,12 +58,12 @@ internal static class Program {
             s.Phase = fresh.Phase;
             s.Title = fresh.Title;
             s.Detail = fresh.Detail;
-            s.Step = "";
-            s.Why = "";
-            s.Percent = -1;
-            s.Rows = new List<string[]>();
-            s.Engine = "";
-            s.Cancellable = false;
+            s.Step = fresh.Step;
+            s.Why = fresh.Why;
+            s.Percent = fresh.Percent;
+            s.Rows = fresh.Rows;
+            s.Engine = fresh.Engine;
+            s.Cancellable = fresh.Cancellable;
         }
         try {
             ProcessStartInfo info = new ProcessStartInfo(Installer());
