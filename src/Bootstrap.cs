@@ -481,7 +481,9 @@ internal static class Bootstrap {
     b.onclick = async () => {
       for (const other of $(""actions"").querySelectorAll(""button"")) other.disabled = true;
       await fetch(action, { method: ""POST"" }).catch(() => {});
-      // The app answers by changing what /status says; the next poll draws it.
+      // The app answers by changing what /status says; the next poll draws it,
+      // buttons too, even when the phase comes back the same or the press went unheard.
+      lastPhase = """";
     };
     return b;
   }

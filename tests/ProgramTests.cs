@@ -11,12 +11,12 @@ using Xunit;
 public class ProgramTests : IDisposable {
     private readonly string dir = Directory.CreateTempSubdirectory().FullName;
     private readonly string home;
+    private readonly string root = AppContext.BaseDirectory;
 
     public ProgramTests() {
         home = Path.Combine(dir, "home");
-        string stubs = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs);
-        Environment.SetEnvironmentVariable("APP_INSTALLER", Path.Combine(stubs, "stubs", "install"));
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root);
+        Environment.SetEnvironmentVariable("APP_INSTALLER", Path.Combine(root, "stubs", "install"));
         Environment.SetEnvironmentVariable("APP_HOME", home);
     }
 
@@ -78,6 +78,20 @@ public class ProgramTests : IDisposable {
         File.Delete(home);
         PageServerTests.Post(port, "/retry");
         Assert.True(Until(() => Bootstrap.Current.Phase == "done"));
+    }
+
+    [Fact]
+    public void ARetryThatFailsAgainOffersRetryAgainOnThePage() {
+        Environment.SetEnvironmentVariable("APP_INSTALLER", Path.Combine(dir, "missing"));
+        int port = Program.Open();
+        Program.Install();
+        ProcessStartInfo node = new ProcessStartInfo("node",
+            new[] { Path.Combine(root, "tests", "press.js"), "http://127.0.0.1:" + port + "/" });
+        node.RedirectStandardOutput = true;
+        using (Process page = Process.Start(node)) {
+            Assert.Equal("Retry", page.StandardOutput.ReadToEnd().Trim());
+            page.WaitForExit();
+        }
     }
 
     [Fact]
