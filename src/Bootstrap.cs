@@ -32,7 +32,7 @@ internal static class Bootstrap {
     /// installer waits; this count is the honest measure of how long the
     /// current step has taken.
     public static int WaitingSeconds() {
-        string now;
+        int s;
         lock (Current) {
             // The reset happens on read: a step that starts and ends between two polls is never
             // timed, and its start is taken as the moment its text was first seen here, not when
@@ -41,13 +41,12 @@ internal static class Bootstrap {
                 marked = Current.Detail;
                 Current.Mark = DateTime.UtcNow;
             }
-            int s = (int)(DateTime.UtcNow - Current.Mark).TotalSeconds;
-            now = s < 0 ? "0" : s.ToString();
+            s = (int)(DateTime.UtcNow - Current.Mark).TotalSeconds;
         }
         // Detail is compared by value, so writing the same words again does not restart the count;
         // only different text moves Mark. A clock set backwards gives a negative span, which is
         // reported as 0.
-        return int.Parse(now);
+        return s < 0 ? 0 : s;
     }
     /// <summary>
     /// Seeded empty while Detail starts as "Starting…", so the first call always resets Mark.
